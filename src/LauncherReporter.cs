@@ -81,7 +81,7 @@ namespace BrasaRio.Services
         /// <summary>The self-update did not apply: the launcher still runs the old version
         /// instead of the expected one.</summary>
         public static void ReportSelfUpdateFailed(string currentVersion, string expectedVersion,
-            string logExcerpt)
+            string? logExcerpt)
         {
             try
             {
