@@ -104,6 +104,24 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void UpdateVerify_RehashesAFileTheHashCacheTakesAsCurrent()
+    {
+        PublishClient("v1");
+        Run("folder", Game);
+        Run("update");
+        string readme = Path.Combine(Game, "readme.txt");
+        DateTime written = File.GetLastWriteTimeUtc(readme);
+        File.WriteAllText(readme, "readme.txt v9");
+        File.SetLastWriteTimeUtc(readme, written);
+
+        Assert.DoesNotContain("Updating", Run("update").Output);
+        Assert.Equal("readme.txt v9", InGame("readme.txt"));
+
+        Assert.Equal(0, Run("update", "--verify").Exit);
+        Assert.Equal("readme.txt v1", InGame("readme.txt"));
+    }
+
+    [Fact]
     public void Update_OnFileWithOtherBytes_GivesHashMismatchAdviceAndReport()
     {
         PublishClient("v1");
@@ -177,6 +195,9 @@ public sealed class LauncherTests : IDisposable
         string report = File.ReadAllText(Assert.Single(Directory.GetFiles(Reports, "launcher_error_*.txt")));
         Assert.Contains("Type: SelfUpdateNotApplied", report);
         Assert.Contains("replace failed: access denied", report);
+        // The same failure again within the repeat window writes no second report.
+        Run("updated", "2.0.0", log);
+        Assert.Single(Directory.GetFiles(Reports, "launcher_error_*.txt"));
         Assert.Equal(0, Run("updated", "1.0.0").Exit);
     }
 
@@ -194,6 +215,11 @@ public sealed class LauncherTests : IDisposable
         string stored = File.ReadAllText(Path.Combine(_root, "bin", "profiles.json"));
         Assert.DoesNotContain("alice", stored);
         Assert.DoesNotContain("s3cret", stored);
+
+        // Removing the active profile makes the first one left active.
+        Assert.Equal(0, Run("profile", "rename", "Main", "Primary").Exit);
+        Assert.Equal(0, Run("profile", "remove", "Alt").Exit);
+        Assert.Equal("* Primary: alice", Run("profiles").Output.Trim());
     }
 
     [Fact]

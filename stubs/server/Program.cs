@@ -25,6 +25,7 @@ var firstReportOf = new Dictionary<string, int>();
 
 var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
 WebApplication app = builder.Build();
 
 app.UseStaticFiles(new StaticFileOptions
