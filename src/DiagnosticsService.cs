@@ -265,18 +265,22 @@ public sealed class HashCache
             };
 
             json = JsonSerializer.Serialize(file);
+            // Cleared with the snapshot, so a change made during the write marks it dirty again.
+            _dirty = false;
         }
 
         // The disk write runs outside the lock so other callers are not blocked; on failure _dirty
-        // stays set and the next Save tries again.
+        // is set again and the next Save tries again.
         try
         {
             File.WriteAllText(_path, json);
+        }
+        catch
+        {
             lock (_gate)
             {
-                _dirty = false;
+                _dirty = true;
             }
         }
-        catch { }
     }
 }

@@ -161,9 +161,10 @@ namespace BrasaRio.Services
             // final text can differ from 64K characters.
             if (content.Length > MaxDetailChars) content = content.Substring(0, MaxDetailChars) + "\n(truncated)\n";
             content = DiagUploader.SanitizeUserPaths(content);
-            // UTF-8 without a BOM.
+            // UTF-8 without a BOM. The unique suffix keeps reports written in the same second
+            // apart.
             File.WriteAllText(
-                Path.Combine(Dir, $"{prefix}{DateTime.Now:yyyyMMdd_HHmmss}.txt"),
+                Path.Combine(Dir, $"{prefix}{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.txt"),
                 content, new UTF8Encoding(false));
             RememberReported(signature);
         }

@@ -198,6 +198,9 @@ public sealed class LauncherTests : IDisposable
         // The same failure again within the repeat window writes no second report.
         Run("updated", "2.0.0", log);
         Assert.Single(Directory.GetFiles(Reports, "launcher_error_*.txt"));
+        // Other failures within the same second each keep a report of their own.
+        Parallel.Invoke(() => Run("updated", "3.0.0"), () => Run("updated", "4.0.0"), () => Run("updated", "5.0.0"));
+        Assert.Equal(4, Directory.GetFiles(Reports, "launcher_error_*.txt").Length);
         Assert.Equal(0, Run("updated", "1.0.0").Exit);
     }
 
