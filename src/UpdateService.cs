@@ -7,7 +7,6 @@ using System.Security.AccessControl;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrasaRio.Models;
-using BrasaRio.Services;
 
 namespace BrasaRio.Services;
 
@@ -174,7 +173,7 @@ public class UpdateService
     /// <summary>What one member of an atomic group says about itself on this machine. A missing
     /// file is absent; a file that cannot be looked at, or one the manifest still lists, is
     /// behind; anything else there is current.</summary>
-    private UpdateService.OnDisk MemberOnDisk(string member, List<FileEntry> files)
+    private OnDisk MemberOnDisk(string member, List<FileEntry> files)
     {
         try
         {
@@ -364,7 +363,7 @@ public class UpdateService
         {
             string part = parts[i];
             if (part is "." or ".." or "?")
-                return $"Not a plain path in the game folder (" + $"'{part}' in it): {path}";
+                return $"Not a plain path in the game folder ('{part}' in it): {path}";
             // A leftover under a name the updater writes under is not a directory of the
             // player's, and one created as one would outlive the name it shadows.
             if (i < last && part.Length > 0 && IsWorkingFileName(part))
@@ -559,12 +558,11 @@ public class UpdateService
         foreach (FileEntry entry in files)
         {
             await semaphore.WaitAsync();
-            FileEntry captured = entry;
             tasks.Add(Task.Run(async () =>
             {
                 try
                 {
-                    return await DownloadSingleFileAsync(manifest, captured, progress, GroupOf(captured.Path) != null);
+                    return await DownloadSingleFileAsync(manifest, entry, progress, GroupOf(entry.Path) != null);
                 }
                 finally
                 {
