@@ -250,7 +250,7 @@ namespace BrasaRio.Services
                     if (i >= MaxKeepFiles) { TryDelete(fi.FullName); continue; }
                     if (File.Exists(fi.FullName + ".uploaded")) continue;
                     // Files under 16 bytes or over 10 MiB are skipped but left on disk.
-                    if (fi.Length < 16 || fi.Length > 10 * 1024 * 1024) continue;
+                    if (fi.Length < 16 || fi.Length > DiagUploader.MaxFileSize) continue;
                     // Error-prefixed files map to "managed"; every other launcher file maps to
                     // "task_exception".
                     var kind = fi.Name.StartsWith(ErrorPrefix, StringComparison.OrdinalIgnoreCase) ? "managed" : "task_exception";

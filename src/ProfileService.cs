@@ -50,9 +50,8 @@ namespace BrasaRio.Services
 
         public GameProfile AddProfile(string name)
         {
-            // The limit comes from MaxProfiles; the message text repeats it.
             if (!CanAddProfile)
-                throw new InvalidOperationException("Maximum 3 profiles allowed");
+                throw new InvalidOperationException($"Maximum {MaxProfiles} profiles allowed");
 
             var profile = new GameProfile { Name = name };
             _store.Profiles.Add(profile);
