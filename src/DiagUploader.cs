@@ -325,26 +325,26 @@ public class DiagUploader
 
                 // No separator follows, so this is the last segment of the path. A ':', quote,
                 // '|', ';' or line break also ends the path here.
-                bool segReal = p >= s.Length || (s[p] != '\\' && s[p] != '/');
+                bool isLastSegment = p >= s.Length || (s[p] != '\\' && s[p] != '/');
                 // "C:\ then" yields " then". It is treated as an empty final segment and p is
                 // rewound, so the following text is copied unchanged after the root.
                 if (raw.Length > 0 && char.IsWhiteSpace(raw[0]))
                 {
-                    p = segStart; raw = ""; segReal = true;
+                    p = segStart; raw = ""; isLastSegment = true;
                 }
                 // Non-final segments are cut only at module or data extensions, and only when
                 // whitespace or a wrapping character follows. Example: in "C:\UO\Client.exe (from
                 // \\srv)" the segment "Client.exe (from " ends the path at "Client.exe", and
                 // "\\srv" is then handled as a new path.
-                var bare = segReal ? FileNameEndRegex.Match(raw) : StrongFileEndRegex.Match(raw);
+                var bare = isLastSegment ? FileNameEndRegex.Match(raw) : StrongFileEndRegex.Match(raw);
                 if (bare.Success && bare.Length < raw.Length &&
-                    (segReal || CutInsidePathRegex.IsMatch(raw.Substring(bare.Length))))
+                    (isLastSegment || CutInsidePathRegex.IsMatch(raw.Substring(bare.Length))))
                 {
                     raw = bare.Value;
                     p = segStart + bare.Length;
-                    segReal = true;
+                    isLastSegment = true;
                 }
-                else if (segReal)
+                else if (isLastSegment)
                 {
                     // Cut at the first unmatched closing mark of a path wrapped
                     // in "(...)", "[...]" or quotes.
@@ -369,7 +369,7 @@ public class DiagUploader
                 // Order decides the result. A file name is kept only as the last segment, then
                 // safe folders and versions are kept, and anything else becomes "<DIR>".
                 if (raw.Length == 0) { /* root separator adjacent to a stop char */ }
-                else if (segReal && !extraBs && FileNameRegex.IsMatch(raw))
+                else if (isLastSegment && !extraBs && FileNameRegex.IsMatch(raw))
                     sb.Append(raw); // End-of-path file name (e.g. "C:\Data\Client.exe")
                 else if (!extraBs && (SafeFolders.Contains(raw) || VersionSegmentRegex.IsMatch(raw)))
                     sb.Append(raw); // Known-generic Windows/.NET/version folders — not PII
@@ -377,7 +377,7 @@ public class DiagUploader
                     sb.Append("<DIR>"); // Unknown folders and host names
 
                 extraBs = false;
-                if (segReal) break; // Last segment of the path: done
+                if (isLastSegment) break; // Last segment of the path: done
             }
             // Text after the cut point, such as a trimmed dot or a flag, is copied verbatim by the
             // next append.
